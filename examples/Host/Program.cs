@@ -1,0 +1,73 @@
+/*
+ * The start, playing only the host's part: the game starts on its Login scene with its camera rig
+ * up, BepInEx loads every plugin in <game>/BepInEx/plugins onto its manager object, the player
+ * enters a board, taps F4 to open the window and again to close it, and quits, which destroys the
+ * plugin's object. Usage: dotnet run --project examples/Host -- <game folder>
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using Bouncyrock.Physics;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
+
+string game = Path.GetFullPath(args.Length > 0 ? args[0] : "game");
+Paths.BepInExRootPath = Path.Combine(game, "BepInEx");
+Directory.CreateDirectory(Paths.PluginPath);
+File.Copy(Path.Combine(AppContext.BaseDirectory, "TSCustomLut.dll"), Path.Combine(Paths.PluginPath, "TSCustomLut.dll"), true);
+
+TMP_Text copyright = null;
+Engine.LoadScene("Login", () => copyright = new GameObject("Copyright Text").AddComponent<TMP_Text>());
+copyright.text = "Example game, all rights reserved.";
+
+var rig = new GameObject("Board Camera");
+UnityEngine.Object.DontDestroyOnLoad(rig);
+rig.transform.position = new Vector3(0f, 8f, -8f);
+rig.transform.forward = new Vector3(0f, -0.7f, 0.7f);
+Camera camera = rig.AddComponent<Camera>();
+rig.AddComponent<PostProcessLayer>().volumeLayer = new LayerMask { value = 1 << 30 };
+new CameraController { Camera = camera };
+
+var manager = new GameObject("BepInEx_Manager");
+UnityEngine.Object.DontDestroyOnLoad(manager);
+foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll"))
+{
+    foreach (Type type in Assembly.LoadFrom(dll).GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() is not null))
+    {
+        manager.AddComponent(type);
+    }
+}
+
+Console.WriteLine("Login text: " + copyright.text);
+
+new BoardSessionManager().EnterBoard(Guid.NewGuid());
+new AtmosphereManager().SetExposure(1.25f);
+PhysicsEngine.CreateDefault().PhysicsWorld.AddBox(new Bounds(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f)), "Board Mat");
+
+Run(30);
+Tap(KeyCode.F4);
+Run(30);
+Console.WriteLine("Window: " + string.Join(" | ", Engine.Drawn.Select(d => d.Text).Where(t => t.Length > 0)));
+Tap(KeyCode.F4);
+Run(30);
+
+UnityEngine.Object.Destroy(manager);
+Console.WriteLine("Login text: " + copyright.text);
+
+static void Run(int frames)
+{
+    for (int i = 0; i < frames; i++)
+    {
+        Engine.Frame();
+    }
+}
+
+static void Tap(KeyCode key)
+{
+    Engine.PressKey(key);
+    Engine.Frame();
+    Engine.ReleaseKey(key);
+}
