@@ -1,13 +1,14 @@
 /*
  * The start, playing only the host's part: the game starts on its Login scene with its camera rig
  * up, BepInEx loads every plugin in <game>/BepInEx/plugins onto its manager object, the player
- * enters a board, taps F4 to open the window and again to close it, and quits, which destroys the
- * plugin's object. Usage: dotnet run --project examples/Host -- <game folder>
+ * enters a board, taps F4 to open the window, turns the effect off and on, opens the LUT folder,
+ * taps F4 again to close it, and quits, which destroys the plugin's object. Usage: dotnet run --project examples/Host -- <game folder>
  */
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using BepInEx;
 using Bouncyrock.Physics;
 using TMPro;
@@ -51,6 +52,12 @@ Run(30);
 Tap(KeyCode.F4);
 Run(30);
 Console.WriteLine("Window: " + string.Join(" | ", Engine.Drawn.Select(d => d.Text).Where(t => t.Length > 0)));
+Click("Effect: ON");
+Run(30);
+Console.WriteLine("Saved after 0.4 s: " + File.ReadLines(Path.Combine(Paths.ConfigPath, "com.velletra.tscustomlut.cfg")).First(l => l.StartsWith("Enabled")));
+Click("Effect: OFF");
+Click("Folder");
+Thread.Sleep(500);
 Tap(KeyCode.F4);
 Run(30);
 
@@ -63,6 +70,14 @@ static void Run(int frames)
     {
         Engine.Frame();
     }
+}
+
+static void Click(string text)
+{
+    Vector2 at = Engine.Find(text).Center;
+    Engine.Mouse(EventType.MouseDown, at);
+    Engine.Mouse(EventType.MouseUp, at);
+    Engine.Frame();
 }
 
 static void Tap(KeyCode key)
