@@ -49,6 +49,11 @@ new AtmosphereManager().SetExposure(1.25f);
 PhysicsEngine.CreateDefault().PhysicsWorld.AddBox(new Bounds(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f)), "Board Mat");
 
 Run(30);
+foreach (var buffer in camera.LastRender)
+{
+    Console.WriteLine(buffer.name + ": " + string.Join("; ", buffer.Commands.Where(c => c.StartsWith("Blit") || c.StartsWith("Dispatch"))));
+}
+
 Tap(KeyCode.F4);
 Run(30);
 Console.WriteLine("Window: " + string.Join(" | ", Engine.Drawn.Select(d => d.Text).Where(t => t.Length > 0)));
