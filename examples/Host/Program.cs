@@ -1,7 +1,7 @@
 /*
  * The start, playing only the host's part: the game starts on its Login scene with its camera rig
  * up, BepInEx loads every plugin in <game>/BepInEx/plugins onto its manager object, the player
- * enters a board, taps F4 to open the window, turns the effect off and on, opens the LUT folder,
+ * enters a board (a roofed place under a cool ambient light), taps F4 to open the window, turns the effect off and on, opens the LUT folder,
  * taps F4 again to close it, and quits, which destroys the plugin's object. Usage: dotnet run --project examples/Host -- <game folder>
  */
 using System;
@@ -11,8 +11,10 @@ using System.Reflection;
 using System.Threading;
 using BepInEx;
 using Bouncyrock.Physics;
+using DataModel;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
 
 string game = Path.GetFullPath(args.Length > 0 ? args[0] : "game");
@@ -46,7 +48,11 @@ Console.WriteLine("Login text: " + copyright.text);
 
 new BoardSessionManager().EnterBoard(Guid.NewGuid());
 new AtmosphereManager().SetExposure(1.25f);
-PhysicsEngine.CreateDefault().PhysicsWorld.AddBox(new Bounds(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f)), "Board Mat");
+ref var world = ref PhysicsEngine.CreateDefault().PhysicsWorld;
+world.AddBox(new Bounds(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f)), "Board Mat");
+world.AddPlaceable(new Bounds(new Vector3(0f, 12.25f, 0f), new Vector3(30f, 0.5f, 30f)), "Tile", new ShaderState { DropDirectionIsIn = true });
+RenderSettings.ambientMode = AmbientMode.Trilight;
+RenderSettings.ambientSkyColor = new Color(0.2f, 0.4f, 0.6f, 1f);
 
 Run(30);
 foreach (var buffer in camera.LastRender)
@@ -56,6 +62,7 @@ foreach (var buffer in camera.LastRender)
 
 Tap(KeyCode.F4);
 Run(30);
+Console.WriteLine("Ambient sky RGBA(0.2, 0.4, 0.6, 1) graded as " + RenderSettings.ambientSkyColor);
 Console.WriteLine("Window: " + string.Join(" | ", Engine.Drawn.Select(d => d.Text).Where(t => t.Length > 0)));
 Click("Effect: ON");
 Run(30);
