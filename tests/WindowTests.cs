@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Versioning;
 using System.Threading;
 using TMPro;
 using UnityEngine;
@@ -174,6 +175,7 @@ namespace TSCustomLut.Tests
         }
 
         [Fact]
+        [UnsupportedOSPlatform("windows")]
         public void TheFolderButtonOpensTheLutFolderInExplorer()
         {
             string bin = Path.Combine(Game, "bin");

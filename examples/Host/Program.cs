@@ -1,8 +1,9 @@
 /*
  * The start, playing only the host's part: the game starts on its Login scene with its camera rig
  * up, BepInEx loads every plugin in <game>/BepInEx/plugins onto its manager object, the player
- * enters a board (a roofed place under a cool ambient light), taps F4 to open the window, turns the effect off and on, opens the LUT folder,
- * taps F4 again to close it, and quits, which destroys the plugin's object. Usage: dotnet run --project examples/Host -- <game folder>
+ * enters a board (a roofed place under a cool ambient light), taps F4 to open the window, switches
+ * the effect twice, opens the LUT folder, taps F4 again to close it, and quits, which destroys the
+ * plugin's object. Usage: dotnet run --project examples/Host -- <game folder>
  */
 using System;
 using System.IO;
@@ -64,11 +65,11 @@ Tap(KeyCode.F4);
 Run(30);
 Console.WriteLine("Ambient sky RGBA(0.2, 0.4, 0.6, 1) graded as " + RenderSettings.ambientSkyColor);
 Console.WriteLine("Window: " + string.Join(" | ", Engine.Drawn.Select(d => d.Text).Where(t => t.Length > 0)));
-Click("Effect: ON");
+Click("Effect:", "Эффект:");
 Run(30);
 Console.WriteLine("Saved after 0.4 s: " + File.ReadLines(Path.Combine(Paths.ConfigPath, "com.velletra.tscustomlut.cfg")).First(l => l.StartsWith("Enabled")));
-Click("Effect: OFF");
-Click("Folder");
+Click("Effect:", "Эффект:");
+Click("Folder", "Папка");
 Thread.Sleep(500);
 Tap(KeyCode.F4);
 Run(30);
@@ -84,9 +85,9 @@ static void Run(int frames)
     }
 }
 
-static void Click(string text)
+static void Click(params string[] texts)
 {
-    Vector2 at = Engine.Find(text).Center;
+    Vector2 at = Engine.Drawn.First(d => texts.Any(t => d.Text.StartsWith(t))).Center;
     Engine.Mouse(EventType.MouseDown, at);
     Engine.Mouse(EventType.MouseUp, at);
     Engine.Frame();

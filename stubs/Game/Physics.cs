@@ -28,13 +28,11 @@ namespace Unity.Physics
 
     public struct CollisionFilter
     {
-        public uint BelongsTo;
         public uint CollidesWith;
     }
 
     public struct ColliderKey
     {
-        public uint Value;
     }
 
     public struct RaycastInput
@@ -185,7 +183,7 @@ namespace Bouncyrock.Physics
         private static readonly string[] Names = { "Tile", "TileHidden", "Props", "PropsHidden", "Board Mat" };
 
         public static Unity.Physics.CollisionFilter GetQueryFilterByLayerNames(params string[] layerNames) =>
-            new Unity.Physics.CollisionFilter { BelongsTo = ~0u, CollidesWith = layerNames.Aggregate(0u, (mask, n) => mask | Bit(n)) };
+            new Unity.Physics.CollisionFilter { CollidesWith = layerNames.Aggregate(0u, (mask, n) => mask | Bit(n)) };
 
         internal static uint Bit(string layerName)
         {

@@ -69,9 +69,6 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(int nameID, float value) => Globals[nameID] = value;
 
-        /// <summary>Stand-in's own reader for a global float.</summary>
-        public static float GetGlobalFloat(int nameID) => Globals.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals[nameID] = value;
 
         public static Vector4 GetGlobalVector(int nameID) => Globals.TryGetValue(nameID, out object v) && v is Vector4 x ? x : default;
@@ -83,10 +80,7 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
-
-        public Shader shader { get; }
 
         public void SetInt(int nameID, int value) => _properties[nameID] = (float)value;
         public void SetFloat(int nameID, float value) => _properties[nameID] = value;
@@ -117,22 +111,16 @@ namespace UnityEngine
         }
     }
 
-    public sealed class ComputeBuffer : IDisposable
+    public sealed class ComputeBuffer
     {
         private Array _data;
 
         public ComputeBuffer(int count, int stride)
         {
-            this.count = count;
-            this.stride = stride;
         }
-
-        public int count { get; }
-        public int stride { get; }
 
         public void SetData(Array data) => _data = (Array)data.Clone();
         public void Release() => _data = null;
-        public void Dispose() => Release();
     }
 
     /// <summary>
@@ -260,11 +248,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
             _pixels = new Color[width * height * depth];
         }
-
-        public int depth { get; }
 
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
 
@@ -284,12 +269,10 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.format = format;
         }
 
         public static RenderTexture active { get; set; }
 
-        public RenderTextureFormat format { get; }
         public TextureDimension dimension { get; set; }
         public int volumeDepth { get; set; }
         public bool enableRandomWrite { get; set; }

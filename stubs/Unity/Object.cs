@@ -99,8 +99,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o && this == o;
 
         public override int GetHashCode() => InstanceId;
-
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object

@@ -23,14 +23,10 @@ namespace UnityEngine.Rendering.PostProcessing
         {
             this.renderer = renderer;
             this.eventType = eventType;
-            this.menuItem = menuItem;
-            this.allowInSceneView = allowInSceneView;
         }
 
         public Type renderer { get; }
         public PostProcessEvent eventType { get; }
-        public string menuItem { get; }
-        public bool allowInSceneView { get; }
     }
 
     public class ParameterOverride<T>
