@@ -225,8 +225,6 @@ namespace TSCustomLut.Tests
 
         private static int Id(string name) => Shader.PropertyToID(name);
 
-        private static Material Grading() => UnityEngine.Object.FindObjectsOfType<Material>(true).Single();
-
         private static PostProcessVolume VanillaKill() =>
             UnityEngine.Object.FindObjectsOfType<PostProcessVolume>(true).Single(v => v.priority == 9999f);
 

@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Bouncyrock.Physics;
 using TMPro;
@@ -96,13 +97,22 @@ namespace TSCustomLut.Tests
         protected static DrawnControl Drawn(string text) =>
             Engine.Find(text) ?? throw new InvalidOperationException("Nothing drawn shows '" + text + "'.");
 
-        protected static void Click(string text, int button = 0)
+        protected static void Click(string text, int button = 0) => Click(Drawn(text), button);
+
+        protected static void Click(DrawnControl control, int button = 0)
         {
-            Vector2 at = Drawn(text).Center;
-            Engine.Mouse(EventType.MouseDown, at, button);
-            Engine.Mouse(EventType.MouseUp, at, button);
+            Engine.Mouse(EventType.MouseDown, control.Center, button);
+            Engine.Mouse(EventType.MouseUp, control.Center, button);
             Engine.Frame();
         }
+
+        /// <summary>A slider row draws its label, the slider, then the value text.</summary>
+        protected static DrawnControl Slider(string label) => Engine.Drawn[Engine.Drawn.IndexOf(Drawn(label)) + 1];
+
+        protected static string ValueText(string label) => Engine.Drawn[Engine.Drawn.IndexOf(Drawn(label)) + 2].Text;
+
+        /// <summary>The one material there is: the renderer's grading material.</summary>
+        protected static Material Grading() => UnityEngine.Object.FindObjectsOfType<Material>(true).Single();
 
         protected void Quit() => UnityEngine.Object.Destroy(Manager);
 

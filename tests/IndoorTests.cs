@@ -181,7 +181,5 @@ namespace TSCustomLut.Tests
             Enumerable.Range(2, seen.Count - 2).First(i => Math.Sign(seen[i] - seen[i - 1]) != Math.Sign(seen[1] - seen[0]));
 
         private static float Indoor() => Grading().GetFloat(Shader.PropertyToID("_IndoorDarken")) / 0.75f;
-
-        private static Material Grading() => UnityEngine.Object.FindObjectsOfType<Material>(true).Single();
     }
 }

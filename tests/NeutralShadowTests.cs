@@ -77,7 +77,7 @@ namespace TSCustomLut.Tests
 
             physics.PhysicsWorld.AddPlaceable(new Bounds(new Vector3(0f, 3.25f, 0f), new Vector3(20f, 0.5f, 20f)), "Tile", new ShaderState { DropDirectionIsIn = true });
             Frames(60);
-            float darken = UnityEngine.Object.FindObjectsOfType<Material>(true).Single().GetFloat(Shader.PropertyToID("_IndoorDarken"));
+            float darken = Grading().GetFloat(Shader.PropertyToID("_IndoorDarken"));
             Assert.True(darken > 0.4f);
             Assert.Equal(1f - 0.55f * darken, RenderSettings.reflectionIntensity, 4);
         }

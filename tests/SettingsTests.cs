@@ -128,24 +128,13 @@ namespace TSCustomLut.Tests
             File.WriteAllText(ConfigPath, cfg);
         }
 
-        private static void Click(DrawnControl control)
-        {
-            Engine.Mouse(EventType.MouseDown, control.Center);
-            Engine.Mouse(EventType.MouseUp, control.Center);
-            Engine.Frame();
-        }
-
         private static void DragSlider(string label, float at)
         {
-            Rect r = Engine.Drawn[Engine.Drawn.IndexOf(Drawn(label)) + 1].Rect;
+            Rect r = Slider(label).Rect;
             var point = new Vector2(r.x + r.width * at, r.y + 5f);
             Engine.Mouse(EventType.MouseDown, point);
             Engine.Mouse(EventType.MouseUp, point);
             Engine.Frame();
         }
-
-        private static string ValueText(string label) => Engine.Drawn[Engine.Drawn.IndexOf(Drawn(label)) + 2].Text;
-
-        private static Material Grading() => UnityEngine.Object.FindObjectsOfType<Material>(true).Single();
     }
 }

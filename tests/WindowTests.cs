@@ -114,10 +114,7 @@ namespace TSCustomLut.Tests
             Click(ValueText("Exposure (EV)"), 1);
             Assert.Equal("0.00", ValueText("Exposure (EV)"));
 
-            Vector2 advAuto = Engine.Drawn.Where(d => d.Text == "Adv ▾").ElementAt(1).Center;
-            Engine.Mouse(EventType.MouseDown, advAuto);
-            Engine.Mouse(EventType.MouseUp, advAuto);
-            Engine.Frame();
+            Click(Engine.Drawn.Where(d => d.Text == "Adv ▾").ElementAt(1));
             Rect low = Slider("Hist Low %").Rect;
             Engine.Mouse(EventType.MouseDown, new Vector2(low.x + 1f, low.y + 5f));
             Engine.Mouse(EventType.MouseDrag, new Vector2(low.xMax + 50f, low.y + 5f));
@@ -231,13 +228,7 @@ namespace TSCustomLut.Tests
             Assert.Equal(new Rect(1528f, 0f, 392f, 566f), Drawn(string.Empty).Rect);
         }
 
-        private static DrawnControl Slider(string label) => Engine.Drawn[Engine.Drawn.IndexOf(Drawn(label)) + 1];
-
-        private static string ValueText(string label) => Engine.Drawn[Engine.Drawn.IndexOf(Drawn(label)) + 2].Text;
-
         private bool Graded() => Camera.LastRender.Any(b => b.name == "PostProcessing TSCustomLutEffect");
-
-        private static Material Grading() => UnityEngine.Object.FindObjectsOfType<Material>(true).Single();
 
         private static GameObject Blocker() => UnityEngine.Object.FindObjectsOfType<Canvas>(true).Single().gameObject;
 

@@ -18,7 +18,6 @@ namespace UnityEngine
     /// <summary>One control drawn by the last repaint, in screen coordinates.</summary>
     public sealed class DrawnControl
     {
-        public string Kind;
         public string Text;
         public Rect Rect;
         public float Value;

@@ -162,7 +162,7 @@ namespace UnityEngine
         public GUIStyleState onFocused { get; } = new GUIStyleState();
 
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) =>
-            Flow.Record("button", content.text, position);
+            Flow.Record(content.text, position);
     }
 
     public sealed class GUISkin
@@ -213,7 +213,7 @@ namespace UnityEngine
             _window = clientRect;
             e.mousePosition = screenMouse - new Vector2(clientRect.x, clientRect.y);
             Flow.Push(clientRect, style.padding);
-            Flow.Record("window", text, new Rect(0f, 0f, clientRect.width, clientRect.height));
+            Flow.Record(text, new Rect(0f, 0f, clientRect.width, clientRect.height));
             try
             {
                 func(id);
@@ -270,7 +270,7 @@ namespace UnityEngine
                     e.Use();
                     break;
                 case EventType.Repaint:
-                    Flow.Record("slider", string.Empty, position, value);
+                    Flow.Record(string.Empty, position, value);
                     break;
             }
 
@@ -293,7 +293,7 @@ namespace UnityEngine
                     e.Use();
                     return rect.Contains(e.mousePosition);
                 case EventType.Repaint:
-                    Flow.Record("button", text, rect);
+                    Flow.Record(text, rect);
                     break;
             }
 
@@ -309,13 +309,13 @@ namespace UnityEngine
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand ? 1f : 0f);
 
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) =>
-            Flow.Record("label", text, Flow.Next(text, options));
+            Flow.Record(text, Flow.Next(text, options));
 
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) =>
             GUI.Button(Flow.Next(text, options), text);
 
         public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) =>
-            Flow.Record("box", content.text, Flow.Next(content.text, options));
+            Flow.Record(content.text, Flow.Next(content.text, options));
 
         public static void Space(float pixels) => Flow.Space(pixels);
 
@@ -423,13 +423,12 @@ namespace UnityEngine
         }
 
         /// <summary>On a Repaint, keeps what is drawn, moved to screen coordinates.</summary>
-        internal static void Record(string kind, string text, Rect rect, float value = 0f)
+        internal static void Record(string text, Rect rect, float value = 0f)
         {
             if (Event.current?.type == EventType.Repaint)
             {
                 Engine.Drawn.Add(new DrawnControl
                 {
-                    Kind = kind,
                     Text = text,
                     Rect = new Rect(rect.x + _offset.x, rect.y + _offset.y, rect.width, rect.height),
                     Value = value,

@@ -241,7 +241,6 @@ namespace Unity.Mathematics
         public static float3 operator *(float3 a, float d) => new float3(a.x * d, a.y * d, a.z * d);
         public static implicit operator float3(UnityEngine.Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator UnityEngine.Vector3(float3 v) => new UnityEngine.Vector3(v.x, v.y, v.z);
-        public override string ToString() => $"float3({x}f, {y}f, {z}f)";
     }
 
     public static class math
