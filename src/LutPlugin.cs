@@ -237,10 +237,10 @@ namespace TSCustomLut
         /// </summary>
         private void ApplyConfigToState()
         {
-            float low = UnityEngine.Mathf.Clamp(_cfgAutoExpLowPct.Value, 0f, 0.85f);
+            float low = Mathf.Clamp(_cfgAutoExpLowPct.Value, 0f, 0.85f);
             // High is kept at least 0.05 above low. For example, low 0.85 with high 0.5 gives
             // Clamp(0.5, 0.90, 1) = 0.90, and a low of 0.9 is first cut to 0.85.
-            float high = UnityEngine.Mathf.Clamp(_cfgAutoExpHighPct.Value, low + 0.05f, 1f);
+            float high = Mathf.Clamp(_cfgAutoExpHighPct.Value, low + 0.05f, 1f);
 
             _state.Enabled = _cfgEnabled.Value;
             // Enum.IsDefined catches an integer value that names no TonemapperMode, and such
@@ -250,35 +250,35 @@ namespace TSCustomLut
                 : TonemapperMode.ACESFilmic;
             // A null name becomes "None", the same default that BindConfig uses.
             _state.SelectedLutName = _cfgLutName.Value ?? "None";
-            _state.LutIntensity = UnityEngine.Mathf.Clamp01(_cfgLutIntensity.Value);
-            _state.Exposure = UnityEngine.Mathf.Clamp(_cfgExposure.Value, -2.5f, 2.5f);
-            _state.Temperature = UnityEngine.Mathf.Clamp(_cfgTemperature.Value, -1f, 1f);
-            _state.Tint = UnityEngine.Mathf.Clamp(_cfgTint.Value, -1f, 1f);
-            _state.Contrast = UnityEngine.Mathf.Clamp(_cfgContrast.Value, 0.5f, 1.8f);
-            _state.Saturation = UnityEngine.Mathf.Clamp(_cfgSaturation.Value, 0f, 2f);
-            _state.Gamma = UnityEngine.Mathf.Clamp(_cfgGamma.Value, 0.5f, 1.8f);
+            _state.LutIntensity = Mathf.Clamp01(_cfgLutIntensity.Value);
+            _state.Exposure = Mathf.Clamp(_cfgExposure.Value, -2.5f, 2.5f);
+            _state.Temperature = Mathf.Clamp(_cfgTemperature.Value, -1f, 1f);
+            _state.Tint = Mathf.Clamp(_cfgTint.Value, -1f, 1f);
+            _state.Contrast = Mathf.Clamp(_cfgContrast.Value, 0.5f, 1.8f);
+            _state.Saturation = Mathf.Clamp(_cfgSaturation.Value, 0f, 2f);
+            _state.Gamma = Mathf.Clamp(_cfgGamma.Value, 0.5f, 1.8f);
 
             _state.AutoExposureEnabled = _cfgAutoExp.Value;
-            _state.AutoExposureSpeedBright = UnityEngine.Mathf.Clamp(_cfgAutoExpSpeedBright.Value, 0.3f, 8f);
-            _state.AutoExposureSpeedDark = UnityEngine.Mathf.Clamp(_cfgAutoExpSpeedDark.Value, 0.2f, 6f);
+            _state.AutoExposureSpeedBright = Mathf.Clamp(_cfgAutoExpSpeedBright.Value, 0.3f, 8f);
+            _state.AutoExposureSpeedDark = Mathf.Clamp(_cfgAutoExpSpeedDark.Value, 0.2f, 6f);
             _state.AutoExposureLowPct = low;
             _state.AutoExposureHighPct = high;
-            _state.AutoExposureBias = UnityEngine.Mathf.Clamp(_cfgAutoExpBias.Value, -1.5f, 1.5f);
-            _state.AutoExposureMinEv = UnityEngine.Mathf.Clamp(_cfgAutoExpMinEv.Value, -3f, 0f);
-            _state.AutoExposureMaxEv = UnityEngine.Mathf.Clamp(_cfgAutoExpMaxEv.Value, 0f, 2f);
+            _state.AutoExposureBias = Mathf.Clamp(_cfgAutoExpBias.Value, -1.5f, 1.5f);
+            _state.AutoExposureMinEv = Mathf.Clamp(_cfgAutoExpMinEv.Value, -3f, 0f);
+            _state.AutoExposureMaxEv = Mathf.Clamp(_cfgAutoExpMaxEv.Value, 0f, 2f);
 
             _state.LocalExposureEnabled = _cfgLocalExp.Value;
-            _state.LocalShadowLift = UnityEngine.Mathf.Clamp01(_cfgLocalShadowLift.Value);
-            _state.LocalHighlightCompress = UnityEngine.Mathf.Clamp01(_cfgLocalHighlightCompress.Value);
-            _state.LocalDetail = UnityEngine.Mathf.Clamp(_cfgLocalDetail.Value, 0.5f, 1.5f);
+            _state.LocalShadowLift = Mathf.Clamp01(_cfgLocalShadowLift.Value);
+            _state.LocalHighlightCompress = Mathf.Clamp01(_cfgLocalHighlightCompress.Value);
+            _state.LocalDetail = Mathf.Clamp(_cfgLocalDetail.Value, 0.5f, 1.5f);
 
             _state.IndoorDarkeningEnabled = _cfgIndoorEnabled.Value;
-            _state.IndoorDarkenEv = UnityEngine.Mathf.Clamp(_cfgIndoorDarkenEv.Value, 0f, 2f);
-            _state.IndoorTorchPreserve = UnityEngine.Mathf.Clamp01(_cfgIndoorTorchPreserve.Value);
+            _state.IndoorDarkenEv = Mathf.Clamp(_cfgIndoorDarkenEv.Value, 0f, 2f);
+            _state.IndoorTorchPreserve = Mathf.Clamp01(_cfgIndoorTorchPreserve.Value);
 
             _state.ShadowTintEnabled = _cfgShadowTintEnabled.Value;
-            _state.AmbientNeutralizeStrength = UnityEngine.Mathf.Clamp01(_cfgAmbientNeutralizeStrength.Value);
-            _state.ShadowTintStrength = UnityEngine.Mathf.Clamp01(_cfgShadowTintStrength.Value);
+            _state.AmbientNeutralizeStrength = Mathf.Clamp01(_cfgAmbientNeutralizeStrength.Value);
+            _state.ShadowTintStrength = Mathf.Clamp01(_cfgShadowTintStrength.Value);
 
             // Only "RU" in any letter case (ru, Ru) selects Russian; every other value becomes
             // "EN", so the state only ever holds one of the two.
@@ -494,8 +494,7 @@ namespace TSCustomLut
             _window.SyncBlocker();
 
             // Sync is called even when no camera is found.
-            Camera tsCamera = TryGetBoardCamera();
-            _renderer.Sync(tsCamera, _state, _activeLut);
+            _renderer.Sync(TryGetBoardCamera(), _state, _activeLut);
             // Called every frame, but it writes only after the debounce deadline.
             FlushConfigIfNeeded(false);
         }
