@@ -249,9 +249,9 @@ namespace TSCustomLut
                         // ext keeps its dot. If the suffixed name is also taken, numbered forms
                         // starting at #2 are tried until one is free, for example "Bleach (.png
                         // #2)".
-                        int guard = 2;
+                        int suffixNumber = 2;
                         while (usedNames.Contains(name))
-                            name = string.Format("{0} ({1} #{2})", baseName, ext, guard++);
+                            name = string.Format("{0} ({1} #{2})", baseName, ext, suffixNumber++);
                     }
 
                     int size;
@@ -387,15 +387,15 @@ namespace TSCustomLut
             domainMin = Vector3.zero;
             domainMax = Vector3.one;
 
-            // hdr* hold DOMAIN_MIN/MAX, inputRange* hold LUT_3D_INPUT_RANGE and shaperRange* hold
+            // header* hold DOMAIN_MIN/MAX, inputRange* hold LUT_3D_INPUT_RANGE and shaperRange* hold
             // LUT_1D_INPUT_RANGE. Each flag records whether its header parsed, so the resolution
             // after reading can prefer one over another.
-            Vector3 hdrDomainMin = Vector3.zero, hdrDomainMax = Vector3.one;
-            bool hdrHasDomain = false;
+            Vector3 headerDomainMin = Vector3.zero, headerDomainMax = Vector3.one;
+            bool hasHeaderDomain = false;
             Vector3 inputRangeMin = Vector3.zero, inputRangeMax = Vector3.one;
-            bool inputRangeHas = false;
+            bool hasInputRange = false;
             Vector3 shaperRangeMin = Vector3.zero, shaperRangeMax = Vector3.one;
-            bool shaperHasRange = false;
+            bool hasShaperRange = false;
 
             Color[] shaper1D = null;
             Color[] lut3D = null;
@@ -447,12 +447,12 @@ namespace TSCustomLut
                     {
                         string[] p = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                         float r0, g0, b0;
-                        // All three numbers are required. Either header alone sets hdrHasDomain,
-                        // and the other bound keeps its default.
+                        // All three numbers are required. Either header alone sets
+                        // hasHeaderDomain, and the other bound keeps its default.
                         if (p.Length >= 4 && TryParseF(p[1], out r0) && TryParseF(p[2], out g0) && TryParseF(p[3], out b0))
                         {
-                            hdrDomainMin = new Vector3(r0, g0, b0);
-                            hdrHasDomain = true;
+                            headerDomainMin = new Vector3(r0, g0, b0);
+                            hasHeaderDomain = true;
                         }
                         continue;
                     }
@@ -462,8 +462,8 @@ namespace TSCustomLut
                         float r0, g0, b0;
                         if (p.Length >= 4 && TryParseF(p[1], out r0) && TryParseF(p[2], out g0) && TryParseF(p[3], out b0))
                         {
-                            hdrDomainMax = new Vector3(r0, g0, b0);
-                            hdrHasDomain = true;
+                            headerDomainMax = new Vector3(r0, g0, b0);
+                            hasHeaderDomain = true;
                         }
                         continue;
                     }
@@ -476,7 +476,7 @@ namespace TSCustomLut
                         {
                             inputRangeMin = new Vector3(r0, r0, r0);
                             inputRangeMax = new Vector3(r1, r1, r1);
-                            inputRangeHas = true;
+                            hasInputRange = true;
                         }
                         continue;
                     }
@@ -488,7 +488,7 @@ namespace TSCustomLut
                         {
                             shaperRangeMin = new Vector3(r0, r0, r0);
                             shaperRangeMax = new Vector3(r1, r1, r1);
-                            shaperHasRange = true;
+                            hasShaperRange = true;
                         }
                         continue;
                     }
@@ -538,18 +538,18 @@ namespace TSCustomLut
             {
                 // The 3D table's input domain: LUT_3D_INPUT_RANGE if given, otherwise
                 // DOMAIN_{MIN,MAX} when a 1D input range was given, otherwise [0,1].
-                Vector3 dm = inputRangeHas ? inputRangeMin : (shaperHasRange ? hdrDomainMin : Vector3.zero);
-                Vector3 dxx = inputRangeHas ? inputRangeMax : (shaperHasRange ? hdrDomainMax : Vector3.one);
-                lut3D = BakeShaperInto3DLut(shaper1D, lut3D, size, dm, dxx);
-                if (shaperHasRange)
+                Vector3 tableDomainMin = hasInputRange ? inputRangeMin : (hasShaperRange ? headerDomainMin : Vector3.zero);
+                Vector3 tableDomainMax = hasInputRange ? inputRangeMax : (hasShaperRange ? headerDomainMax : Vector3.one);
+                lut3D = BakeShaperInto3DLut(shaper1D, lut3D, size, tableDomainMin, tableDomainMax);
+                if (hasShaperRange)
                 {
                     domainMin = shaperRangeMin;
                     domainMax = shaperRangeMax;
                 }
-                else if (hdrHasDomain)
+                else if (hasHeaderDomain)
                 {
-                    domainMin = hdrDomainMin;
-                    domainMax = hdrDomainMax;
+                    domainMin = headerDomainMin;
+                    domainMax = headerDomainMax;
                 }
                 else
                 {
@@ -564,8 +564,8 @@ namespace TSCustomLut
             else
             {
                 // No baking needed: the 3D input range wins over DOMAIN_{MIN,MAX}.
-                domainMin = inputRangeHas ? inputRangeMin : hdrDomainMin;
-                domainMax = inputRangeHas ? inputRangeMax : hdrDomainMax;
+                domainMin = hasInputRange ? inputRangeMin : headerDomainMin;
+                domainMax = hasInputRange ? inputRangeMax : headerDomainMax;
             }
 
             // RGBAHalf keeps values outside 0..1 and finer steps than 8 bits, which parsed cube
@@ -668,24 +668,24 @@ namespace TSCustomLut
 
             // The index (z*size+y)*size+x matches the red-fastest layout. With size 33, x=1, y=2
             // and z=3 it gives (99+2)*33+1 = 3334.
-            Color c00 = lut[(z0 * size + y0) * size + x0];
-            Color c10 = lut[(z0 * size + y0) * size + x1];
-            Color c01 = lut[(z0 * size + y1) * size + x0];
-            Color c11 = lut[(z0 * size + y1) * size + x1];
-            Color c02 = lut[(z1 * size + y0) * size + x0];
-            Color c12 = lut[(z1 * size + y0) * size + x1];
-            Color c03 = lut[(z1 * size + y1) * size + x0];
-            Color c13 = lut[(z1 * size + y1) * size + x1];
+            Color c000 = lut[(z0 * size + y0) * size + x0];
+            Color c100 = lut[(z0 * size + y0) * size + x1];
+            Color c010 = lut[(z0 * size + y1) * size + x0];
+            Color c110 = lut[(z0 * size + y1) * size + x1];
+            Color c001 = lut[(z1 * size + y0) * size + x0];
+            Color c101 = lut[(z1 * size + y0) * size + x1];
+            Color c011 = lut[(z1 * size + y1) * size + x0];
+            Color c111 = lut[(z1 * size + y1) * size + x1];
 
             // Corners are blended along red first, then green, then blue; each pair passed here
             // differs only in x.
-            Color c0 = Color.Lerp(c00, c10, tx);
-            Color c1 = Color.Lerp(c01, c11, tx);
-            Color c2 = Color.Lerp(c02, c12, tx);
-            Color c3 = Color.Lerp(c03, c13, tx);
-            Color cx = Color.Lerp(c0, c1, ty);
-            Color cy = Color.Lerp(c2, c3, ty);
-            return Color.Lerp(cx, cy, tz);
+            Color c00 = Color.Lerp(c000, c100, tx);
+            Color c10 = Color.Lerp(c010, c110, tx);
+            Color c01 = Color.Lerp(c001, c101, tx);
+            Color c11 = Color.Lerp(c011, c111, tx);
+            Color c0 = Color.Lerp(c00, c10, ty);
+            Color c1 = Color.Lerp(c01, c11, ty);
+            return Color.Lerp(c0, c1, tz);
         }
 
         private static Texture3D LoadPngLut(string path, out int size)
@@ -782,21 +782,21 @@ namespace TSCustomLut
                         }
                         else
                         {
-                            // Tiled packing: each tile x holds one 2D slice indexed by x.
-                            for (int x = 0; x < size; x++)
+                            // Tiled packing: each tile b holds one 2D slice indexed by b.
+                            for (int b = 0; b < size; b++)
                             {
                                 // The tile grid is level tiles wide. In a 64x64 image, tile 5 has
                                 // xOff=16 and yOff=16 (second column, second row). The tile index
                                 // fills the slowest destination position and the columns within a
                                 // tile fill the fastest.
-                                int xOff = (x % level) * size;
-                                int yOff = (x / level) * size;
+                                int xOff = (b % level) * size;
+                                int yOff = (b / level) * size;
                                 for (int y = 0; y < size; y++)
                                 {
                                     int rowIdx = (h - 1 - (yOff + y)) * w + xOff;
-                                    int dstBase = (x * size + y) * size;
-                                    for (int b = 0; b < size; b++)
-                                        dst[dstBase + b] = src[rowIdx + b];
+                                    int dstBase = (b * size + y) * size;
+                                    for (int x = 0; x < size; x++)
+                                        dst[dstBase + x] = src[rowIdx + x];
                                 }
                             }
                         }
