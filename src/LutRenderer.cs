@@ -339,7 +339,7 @@ namespace TSCustomLut
                 {
                     if (stream == null)
                     {
-                        _log?.LogError("Embedded shader bundle 'TSCustomLut.Shader' not found.");
+                        _log?.LogError($"Embedded shader bundle '{BundleResource}' not found.");
                         return;
                     }
 
@@ -536,7 +536,7 @@ namespace TSCustomLut
         private void RebuildFallbackExposureCmd()
         {
             bool reattach = _attachedFallbackCamera != null && ReferenceEquals(_attachedFallbackCmd, _fallbackCmdExposure);
-            Camera att = _attachedFallbackCamera;
+            Camera attachedCamera = _attachedFallbackCamera;
             if (reattach)
             {
                 DetachFallback();
@@ -562,9 +562,9 @@ namespace TSCustomLut
             _fallbackCmdExposure.ReleaseTemporaryRT(IdLumaA);
             _fallbackCmdExposure.ReleaseTemporaryRT(IdTempRT);
 
-            if (reattach && att != null)
+            if (reattach && attachedCamera != null)
             {
-                _attachedFallbackCamera = att;
+                _attachedFallbackCamera = attachedCamera;
                 _attachedFallbackCmd = _fallbackCmdExposure;
                 _attachedFallbackCamera.AddCommandBuffer(FallbackEvent, _fallbackCmdExposure);
             }
@@ -1286,7 +1286,7 @@ namespace TSCustomLut
             // The fallback buffer is prerecorded and cannot read the flag, so the snap is handed
             // to the material here. The PPv2 route consumes it in `RenderIntoCommandBuffer`
             // instead.
-            if (ppv2Active == false && _needHistogram)
+            if (!ppv2Active && _needHistogram)
             {
                 _material.SetInt(IdForceSnap, _needsInitialSnap ? 1 : 0);
                 _needsInitialSnap = false;
@@ -1297,7 +1297,7 @@ namespace TSCustomLut
             if (activeLut != null && activeLut.Texture != null && activeLut.Size > 1)
             {
                 _material.SetTexture(IdLutTex, activeLut.Texture);
-                _material.SetFloat(IdLutSize, (float)activeLut.Size);
+                _material.SetFloat(IdLutSize, activeLut.Size);
                 _material.SetFloat(IdLutIntensity, state.LutIntensity);
                 // The domain bounds are packed as `Vector4`s, with w = 0 for the minimum and w = 1
                 // for the maximum.
