@@ -14,7 +14,7 @@ internal sealed class LoginModBadge : IDisposable
     private const string LoginScene = "Login";
     private const string TargetObjectName = "Copyright Text";
     private const string Header = "Installed Mods:";
-    private const string HeaderSuffix = "\n\nInstalled Mods:";
+    private const string HeaderSuffix = "\n\n" + Header;
 
     private readonly string _entry;
     private readonly string _entryPrefix;

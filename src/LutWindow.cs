@@ -37,7 +37,7 @@ namespace TSCustomLut
         // Strings (EN / RU)
         // -------------------------------------------------------------------
 
-        private static readonly string VersionLabel = "v1.0.0";
+        private static readonly string VersionLabel = "v" + LutPlugin.PluginVersion;
 
         /// <summary>
         /// Kept as GUIContent objects because the hold button is drawn by hand through GetRect and
@@ -390,7 +390,7 @@ namespace TSCustomLut
 
             // === Title bar ===
             GUILayout.BeginHorizontal();
-            GUILayout.Label("TSCustomLut", _headerStyle);
+            GUILayout.Label(LutPlugin.PluginName, _headerStyle);
             GUILayout.Space(4f);
             GUILayout.Label(VersionLabel, _versionStyle, OptH20);
             GUILayout.FlexibleSpace();
