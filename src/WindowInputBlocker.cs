@@ -103,8 +103,7 @@ namespace TSCustomLut
 
                 // IMGUI y grows downward while anchored y grows upward, so y is negated: a rect at
                 // (100, 50) sized 300x200 gives position (100, -50) and size (300, 200).
-                Vector2 pos = new Vector2(imguiRect.x, -imguiRect.y);
-                _panelRect.anchoredPosition = pos;
+                _panelRect.anchoredPosition = new Vector2(imguiRect.x, -imguiRect.y);
                 _panelRect.sizeDelta = new Vector2(imguiRect.width, imguiRect.height);
             }
         }
