@@ -915,7 +915,7 @@ internal sealed class IndoorDetector : IDisposable
 
             if (BoardSessionManager.BoardPresentation is not null)
             {
-                var ssRef = new HitInfo(
+                var shaderStateRef = new HitInfo(
                     hit.Position,
                     0f,
                     hit.SurfaceNormal,
@@ -923,10 +923,10 @@ internal sealed class IndoorDetector : IDisposable
                     hit.RigidBodyIndex,
                     hit.ColliderKey).GetShaderState();
 
-                if (ssRef.IsValid)
+                if (shaderStateRef.IsValid)
                 {
-                    var ss = ssRef.State;
-                    if (!ss.DropDirectionIsIn || ss.IsPlaceableHiddenByVolume || ss.ExplicitlyHidden)
+                    var shaderState = shaderStateRef.State;
+                    if (!shaderState.DropDirectionIsIn || shaderState.IsPlaceableHiddenByVolume || shaderState.ExplicitlyHidden)
                         return true;
                 }
             }
