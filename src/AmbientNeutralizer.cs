@@ -58,12 +58,12 @@ internal sealed class AmbientNeutralizer
     private const float FloatTolerance = 0.001f;
 
     // -- Modification flags --------------------------------------------------
-    private bool _modifiedSky;
     /// <summary>
     /// Each flag is set only when Apply changed its setting by more than the tolerance, and Restore
     /// always clears it; the matching _orig and _applied fields are meaningful only while it is
     /// true.
     /// </summary>
+    private bool _modifiedSky;
     private bool _modifiedEquator;
     private bool _modifiedGround;
     private bool _modifiedFog;

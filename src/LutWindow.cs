@@ -146,22 +146,22 @@ namespace TSCustomLut
         private int _holdControlId;
 
         // Advanced parameter sections (collapsed by default)
-        private bool _advTonemapper;
         /// <summary>
         /// Expanded flags for the Adv sections. They only change layout, are not stored in the
         /// state, and each one adds a fixed amount to ComputeDesiredHeight.
         /// </summary>
+        private bool _advTonemapper;
         private bool _advAutoExp;
         private bool _advLocalExp;
         private bool _advIndoor;
         private bool _advShadowTint;
 
         // Visual resources - created once, destroyed on Dispose
-        private Texture2D _texWindow;
         /// <summary>
         /// All these textures are HideAndDontSave, so they outlive scene loads and are freed only
         /// by Dispose.
         /// </summary>
+        private Texture2D _texWindow;
         private Texture2D _texCard;
         private Texture2D _texSubCard;
         private Texture2D _texBtn;
@@ -953,11 +953,11 @@ namespace TSCustomLut
             _stylesReady = true;
 
             // --- Textures ---
+            // Each bordered texture has a fill colour and a one-pixel edge colour. Paired with the
+            // one-pixel border below, the style stretches the centre and keeps the edge crisp.
             _texWindow = MakeBorderedTex(
                 new Color32(17, 22, 31, 248),
                 new Color32(58, 76, 102, 255));
-            // Each bordered texture has a fill colour and a one-pixel edge colour. Paired with the
-            // one-pixel border below, the style stretches the centre and keeps the edge crisp.
             _texCard = MakeBorderedTex(
                 new Color32(26, 34, 46, 255),
                 new Color32(44, 58, 78, 255));
