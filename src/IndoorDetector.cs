@@ -926,7 +926,9 @@ internal sealed class IndoorDetector : IDisposable
                 if (shaderStateRef.IsValid)
                 {
                     var shaderState = shaderStateRef.State;
-                    if (!shaderState.DropDirectionIsIn || shaderState.IsPlaceableHiddenByVolume || shaderState.ExplicitlyHidden)
+                    if (!shaderState.DropDirectionIsIn
+                        || shaderState.IsPlaceableHiddenByVolume
+                        || shaderState.ExplicitlyHidden)
                         return true;
                 }
             }
